@@ -69,6 +69,6 @@ public static class CommandLine
         if (!long.TryParse(digits, style, CultureInfo.InvariantCulture, out var value))
             return 0;
 
-        return new nint(value);
+        return (nint)value;
     }
 }

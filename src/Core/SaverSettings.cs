@@ -36,7 +36,7 @@ public sealed class SaverSettings
     /// B}.
     /// </summary>
     public HashSet<string> ExcludedIds() =>
-        new(ShuffleExcluded.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+        new(ShuffleExcluded.Split(',').Select(id => id.Trim()).Where(id => id.Length > 0),
             StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
@@ -177,7 +177,7 @@ public sealed class MemorySettingsStore : ISettingsStore
     public MemorySettingsStore(IReadOnlyDictionary<string, string>? initial = null) =>
         _map = initial is null
             ? new Dictionary<string, string>()
-            : new Dictionary<string, string>(initial, StringComparer.OrdinalIgnoreCase);
+            : initial.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Parses on every call, so each Load returns a fresh instance.
@@ -187,5 +187,5 @@ public sealed class MemorySettingsStore : ISettingsStore
     /// Replaces the whole map, so keys no longer written disappear.
     /// </summary>
     public void Save(SaverSettings settings) =>
-        _map = new Dictionary<string, string>(SettingsSerializer.ToMap(settings), StringComparer.OrdinalIgnoreCase);
+        _map = SettingsSerializer.ToMap(settings).ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using TorroNex.Rendering;
 using OpenTK.Graphics.OpenGL4;
-using OpenTK.Mathematics;
+using OpenTK;
 
 namespace TorroNex.Effects;
 
@@ -156,7 +156,7 @@ public sealed class BioGrowthEffect : IEffect
         GL.Enable(EnableCap.Blend);
         // Zero, SrcColor gives dst = dst * fill colour, which multiplies the accumulation down by
         // streakAlpha.
-        GL.BlendFunc(BlendingFactor.Zero, BlendingFactor.SrcColor);
+        GL.BlendFunc(BlendingFactorSrc.Zero, BlendingFactorDest.SrcColor);
         _fill.Use();
         _fill.Set("u_color", new Vector4(streakAlpha, streakAlpha, streakAlpha, 1f));
         GL.BindVertexArray(_quadVao);
@@ -167,7 +167,7 @@ public sealed class BioGrowthEffect : IEffect
         {
             // Additive blending, so the redrawn segments saturate against the decay and
             // overlapping branches brighten.
-            GL.BlendFunc(BlendingFactor.One, BlendingFactor.One);
+            GL.BlendFunc(BlendingFactorSrc.One, BlendingFactorDest.One);
             GL.LineWidth(1.5f);   // slightly thicker strokes so the plant reads
             _lines.Use();
             _lines.Set("u_sway", sway);

@@ -115,14 +115,14 @@ public sealed class FlowFieldEffect : IEffect
         GL.Enable(EnableCap.Blend);
         // With Zero / OneMinusSrcColor the destination becomes dst × (1 − 0.87) = dst × 0.13 each
         // frame, so old trails fade quickly.
-        GL.BlendFunc(BlendingFactor.Zero, BlendingFactor.OneMinusSrcColor);   // multiply toward dark
+        GL.BlendFunc(BlendingFactorSrc.Zero, BlendingFactorDest.OneMinusSrcColor);   // multiply toward dark
         _fill.Use();
-        _fill.Set("u_color", new OpenTK.Mathematics.Vector4(0.87f, 0.87f, 0.87f, 1f));
+        _fill.Set("u_color", new OpenTK.Vector4(0.87f, 0.87f, 0.87f, 1f));
         GL.DrawArrays(PrimitiveType.Triangles, 0, 3);
 
         // With One/One every point adds its colour, so overlapping particles brighten the same
         // pixel.
-        GL.BlendFunc(BlendingFactor.One, BlendingFactor.One);                  // additive splat
+        GL.BlendFunc(BlendingFactorSrc.One, BlendingFactorDest.One);                  // additive splat
         GL.Enable(EnableCap.ProgramPointSize);
         _point.Use();
         _point.Set("u_pw", PW);

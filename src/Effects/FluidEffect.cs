@@ -40,7 +40,7 @@ public sealed class FluidEffect : IEffect
         _display = context.Shaders.LoadFullscreen("fluid_display.frag");
         _quadVao = GL.GenVertexArray();
         _dye = new PingPongTarget(SimCap, SimCap, PixelInternalFormat.Rgba16f, PixelFormat.Rgba, PixelType.Float,
-            linearFiltering: true, repeat: true);
+            linear: true, repeat: true);
     }
 
     public void Resize(int width, int height)

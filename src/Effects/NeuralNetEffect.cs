@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using TorroNex.Core;
 using TorroNex.Rendering;
 using OpenTK.Graphics.OpenGL4;
-using OpenTK.Mathematics;
+using OpenTK;
 
 namespace TorroNex.Effects;
 
@@ -122,7 +122,7 @@ public sealed class NeuralNetEffect : IEffect
         GL.Enable(EnableCap.Blend);
         // With additive blending the edges and nodes can be drawn in any order, and overlapping
         // glow sums up and can saturate toward white.
-        GL.BlendFunc(BlendingFactor.One, BlendingFactor.One); // additive
+        GL.BlendFunc(BlendingFactorSrc.One, BlendingFactorDest.One); // additive
         _edge.Use();
         _edge.Set("u_eye", eye);
         _edge.Set("u_aspect", aspect);
@@ -155,13 +155,13 @@ public sealed class NeuralNetEffect : IEffect
         }
 
         // Multiply the previous contents by the gray fill color.
-        GL.BlendFunc(BlendingFactor.Zero, BlendingFactor.SrcColor);
+        GL.BlendFunc(BlendingFactorSrc.Zero, BlendingFactorDest.SrcColor);
         _fill.Use();
         _fill.Set("u_color", new Vector4(0.72f, 0.72f, 0.72f, 1f));
         GL.BindVertexArray(_quadVao);
         GL.DrawArrays(PrimitiveType.Triangles, 0, 3); // gray multiply fill
 
-        GL.BlendFunc(BlendingFactor.One, BlendingFactor.One); // additive signals
+        GL.BlendFunc(BlendingFactorSrc.One, BlendingFactorDest.One); // additive signals
         _signal.Use();
         _signal.Set("u_eye", eye);
         _signal.Set("u_aspect", aspect);
@@ -187,7 +187,7 @@ public sealed class NeuralNetEffect : IEffect
         _blit.Set("u_tex", 0);
         GL.DrawArrays(PrimitiveType.Triangles, 0, 3);
         GL.Enable(EnableCap.Blend);
-        GL.BlendFunc(BlendingFactor.One, BlendingFactor.One);
+        GL.BlendFunc(BlendingFactorSrc.One, BlendingFactorDest.One);
         GL.BindTexture(TextureTarget.Texture2D, _sig.ColorTexture);
         GL.DrawArrays(PrimitiveType.Triangles, 0, 3);
         // Leaves blending off and a texture bound on unit 0; the caller's other GL state is not

@@ -1,5 +1,5 @@
 using OpenTK.Graphics.OpenGL4;
-using OpenTK.Mathematics;
+using OpenTK;
 using TorroNex.Core;
 using TorroNex.Rendering;
 

@@ -1,5 +1,5 @@
 using OpenTK.Graphics.OpenGL4;
-using OpenTK.Mathematics;
+using OpenTK;
 using TorroNex.Core;
 using TorroNex.Rendering;
 
@@ -141,7 +141,7 @@ public sealed class SlimeMoldEffect : IEffect
 
         GL.Enable(EnableCap.Blend);
         // With additive One/One blending, agents landing on the same texel sum their deposits.
-        GL.BlendFunc(BlendingFactor.One, BlendingFactor.One);
+        GL.BlendFunc(BlendingFactorSrc.One, BlendingFactorDest.One);
         GL.Enable(EnableCap.ProgramPointSize);
         _deposit.Use();
         // The vertex stage gets the agent texture width, so it can map each point's index to its

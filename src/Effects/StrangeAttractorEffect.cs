@@ -1,5 +1,5 @@
 using OpenTK.Graphics.OpenGL4;
-using OpenTK.Mathematics;
+using OpenTK;
 using TorroNex.Core;
 using TorroNex.Rendering;
 
@@ -124,14 +124,14 @@ public sealed class StrangeAttractorEffect : IEffect
         GL.Enable(EnableCap.Blend);
         // Zero/SrcColor makes dst = dst * fade. At fade 0.9, a pixel keeps about 35% of its value
         // after 10 frames.
-        GL.BlendFunc(BlendingFactor.Zero, BlendingFactor.SrcColor);
+        GL.BlendFunc(BlendingFactorSrc.Zero, BlendingFactorDest.SrcColor);
         _fill.Use();
         _fill.Set("u_color", new Vector4(fade, fade, fade, 1f));
         GL.BindVertexArray(_quadVao);
         GL.DrawArrays(PrimitiveType.Triangles, 0, 3);
 
         // Points add onto the faded image, so denser regions of the orbit get brighter.
-        GL.BlendFunc(BlendingFactor.One, BlendingFactor.One);
+        GL.BlendFunc(BlendingFactorSrc.One, BlendingFactorDest.One);
         GL.Enable(EnableCap.ProgramPointSize);
         _point.Use();
         // Eye: slow orbit around the attractor.
@@ -241,7 +241,7 @@ public sealed class StrangeAttractorEffect : IEffect
 
             // Particles that blow up to NaN/Infinity or leave the bounding cube are restarted in
             // the seeding region instead of being kept.
-            if (!float.IsFinite(x) || !float.IsFinite(y) || !float.IsFinite(z) ||
+            if (float.IsNaN(x + y + z) || float.IsInfinity(x + y + z) ||
                 MathF.Abs(x) > Bound[att] || MathF.Abs(y) > Bound[att] || MathF.Abs(z) > Bound[att])
             {
                 Reseed(att, k);

@@ -1,4 +1,4 @@
-using OpenTK.Mathematics;
+using OpenTK;
 
 namespace TorroNex.Rendering;
 

@@ -104,7 +104,7 @@ public sealed class PingPongTarget : IDisposable
             GL.BindTexture(TextureTarget.Texture2D, _tex[i]);
             // A null data pointer only reserves storage; contents stay undefined until cleared or
             // drawn.
-            GL.TexImage2D(TextureTarget.Texture2D, 0, _internalFormat, Width, Height, 0, _format, _type, nint.Zero);
+            GL.TexImage2D(TextureTarget.Texture2D, 0, _internalFormat, Width, Height, 0, _format, _type, IntPtr.Zero);
             GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, filter);
             GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, filter);
             GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapS, wrap);

@@ -38,7 +38,7 @@ public sealed class RenderTarget : IDisposable
         GL.BindTexture(TextureTarget.Texture2D, _colorTex);
         // BGRA layout matches ReadPixelsBgra and the bitmap layout ImageIo expects.
         GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgba8, Width, Height,
-            0, PixelFormat.Bgra, PixelType.UnsignedByte, nint.Zero);
+            0, PixelFormat.Bgra, PixelType.UnsignedByte, IntPtr.Zero);
         GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.Linear);
         GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMinFilter.Linear);
         GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapS, (int)TextureWrapMode.ClampToEdge);
