@@ -1,0 +1,22 @@
+using TorroNex.Effects;
+using TorroNex.Hosts;
+using TorroNex.Core;
+
+namespace TorroNex.Tests;
+
+/// <summary>Renders effects through the real GlContext, ShaderLibrary and RenderTarget path.</summary>
+[Collection("Display")]
+public class EffectRenderTests
+{
+    [Theory]
+    [InlineData("test")]
+    public void Effect_renders_a_picture_that_is_not_one_flat_colour(string effectId)
+    {
+        var bgra = ScreenshotHost.Render(EffectCatalog.Create(), new SaverSettings(), effectId, 160, 90, 20);
+
+        int distinct = Enumerable.Range(0, bgra.Length / 4)
+            .Select(i => bgra[i * 4] | bgra[i * 4 + 1] << 8 | bgra[i * 4 + 2] << 16)
+            .Distinct().Take(2).Count();
+        Assert.Equal(2, distinct);
+    }
+}
