@@ -38,6 +38,7 @@ public static class Program
 
             var mode = CommandLine.Parse(args);
             if (mode.Kind == LaunchKind.Show) ShowHost.Run(registry, settings);
+            else if (mode.Kind == LaunchKind.Preview) PreviewHost.Run(registry, settings, mode.WindowHandle);
             return 0;
         }
         catch (Exception ex)

@@ -33,20 +33,24 @@ public static class ScreenshotHost
         effect.Initialize(new EffectContext { Shaders = new ShaderLibrary(), Seed = 0x1234, Settings = settings });
         effect.Resize(width, height);
         for (int i = 0; i < frames; i++)
-        {
-            target.BindForRender();
-            GL.ClearColor(0f, 0f, 0f, 1f);
-            GL.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
-            effect.RenderFrame(new FrameInfo
-            {
-                Time = i * FrameSeconds * settings.Speed,
-                Dt = FrameSeconds * settings.Speed,
-                Width = width,
-                Height = height,
-                Seed = 0x1234,
-                Settings = settings,
-            });
-        }
+            RenderFrame(effect, target, i * FrameSeconds * settings.Speed, FrameSeconds * settings.Speed, settings);
         return target.ReadPixelsBgra();
+    }
+
+    /// <summary>One frame of the effect into the cleared target, at the target's size.</summary>
+    internal static void RenderFrame(IEffect effect, RenderTarget target, double time, float dt, SaverSettings settings)
+    {
+        target.BindForRender();
+        GL.ClearColor(0f, 0f, 0f, 1f);
+        GL.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
+        effect.RenderFrame(new FrameInfo
+        {
+            Time = time,
+            Dt = dt,
+            Width = target.Width,
+            Height = target.Height,
+            Seed = 0x1234,
+            Settings = settings,
+        });
     }
 }

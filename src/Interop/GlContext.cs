@@ -34,9 +34,10 @@ public sealed class GlContext : IDisposable
         if (_display == IntPtr.Zero) throw new InvalidOperationException("Could not open the X display.");
         _context = Glx.CreateCoreContext(_display);
         _control = Control.FromHandle(windowHandle);
-        Glx.XGetGeometry(_display, windowHandle, out _, out _, out _, out int width, out int height, out _, out _);
-        if (_control != null) (width, height) = (_control.ClientSize.Width, _control.ClientSize.Height);
-        _window = Glx.XCreateSimpleWindow(_display, windowHandle, 0, 0, Math.Max(1, width), Math.Max(1, height), 0, 0, 0);
+        // A window of another process (the preview pane) keeps its size; one of ours is followed.
+        Native.GetClientSize(windowHandle, out var size);
+        if (_control != null) size = _control.ClientSize;
+        _window = Glx.XCreateSimpleWindow(_display, windowHandle, 0, 0, Math.Max(1, size.Width), Math.Max(1, size.Height), 0, 0, 0);
         Glx.XMapWindow(_display, _window);
         if (_control != null) _control.Resize += OnResize;
         MakeCurrent();
@@ -117,8 +118,6 @@ public sealed class GlContext : IDisposable
         [DllImport(X11)] private static extern nint XDefaultVisual(nint display, int screen);
         [DllImport(X11)] private static extern nint XVisualIDFromVisual(nint visual);
         [DllImport(X11)] private static extern int XFree(nint data);
-        [DllImport(X11)] public static extern int XGetGeometry(nint display, nint drawable, out nint root, out int x, out int y,
-            out int width, out int height, out int border, out int depth);
         [DllImport(X11)] public static extern nint XCreateSimpleWindow(nint display, nint parent, int x, int y, int width, int height,
             int border, nint borderColor, nint background);
         [DllImport(X11)] public static extern int XMapWindow(nint display, nint window);
