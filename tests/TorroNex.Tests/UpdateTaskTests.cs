@@ -14,6 +14,30 @@ public class UpdateTaskTests
     }
 
     [Fact]
+    public void Create_args_quote_the_path_and_overwrite_the_task() =>
+        Assert.Equal(@"/Create /TN ""TorroNex Update"" /TR ""\""C:\My Apps\TorroNex.exe\"" /update"" /SC DAILY /F",
+            UpdateTask.BuildCreateArgs(@"C:\My Apps\TorroNex.exe", UpdateTask.TaskName));
+
+    [Theory]
+    [InlineData(null, true)]
+    [InlineData("<Task></Task>", true)]
+    [InlineData("<Command>\"C:\\B\\TorroNex.exe\"</Command>", true)]
+    [InlineData("<Exec><command> \"c:\\a\\torronex.exe\" </command><Arguments>/x</Arguments></Exec>", false)]
+    [InlineData("<Command>C:\\a\\TorroNex.exe", true)]
+    public void Needs_repair_unless_the_command_is_the_launcher(string? xml, bool repair) =>
+        Assert.Equal(repair, UpdateTask.NeedsRepair(xml!, @"C:\a\TorroNex.exe"));
+
+    [Fact]
+    public void Update_check_is_due_once_the_interval_has_passed()
+    {
+        var now = new DateTime(2026, 6, 1, 12, 0, 0, DateTimeKind.Utc);
+
+        Assert.False(UpdateService.DueForCheck(now - UpdateConfig.CheckInterval + TimeSpan.FromSeconds(1), now));
+        Assert.True(UpdateService.DueForCheck(now - UpdateConfig.CheckInterval, now));
+        Assert.True(UpdateService.DueForCheck(DateTime.MinValue, now));
+    }
+
+    [Fact]
     public void Ensure_registers_the_task_through_schtasks_and_repairs_a_stale_command()
     {
         var tasks = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "schtasks");
