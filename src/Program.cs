@@ -39,6 +39,7 @@ public static class Program
             var mode = CommandLine.Parse(args);
             if (mode.Kind == LaunchKind.Show) ShowHost.Run(registry, settings);
             else if (mode.Kind == LaunchKind.Preview) PreviewHost.Run(registry, settings, mode.WindowHandle);
+            else SettingsForm.Run(store, settings, registry, mode.WindowHandle);
             return 0;
         }
         catch (Exception ex)
