@@ -31,7 +31,7 @@ public static class Program
                 case "/dev":
                     WindowHost.Run(registry, settings, args.Length > 1 ? args[1] : null);
                     return 0;
-                case "/screenshot" when args.Length > 2:
+                case "/screenshot":
                     ScreenshotHost.Run(registry, settings, args[1], args[2]);
                     return 0;
             }
