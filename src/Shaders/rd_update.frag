@@ -17,7 +17,7 @@ uniform float u_dt;
 
 const vec2 DROP = vec2(0.5, 0.3); // the (A, B) mix inside a seeded drop
 
-#include "hash21.glsl"
+#include "noise.glsl"
 
 vec2 at(float x, float y) { return texture(u_state, v_uv + vec2(x, y) * u_texel).rg; }
 
@@ -28,8 +28,8 @@ void main()
         // One candidate drop per 16-texel cell, at a random spot with a random radius.
         vec2 cell = floor(gl_FragCoord.xy / 16.0);
         vec2 id = cell + u_seed * 97.0;
-        vec2 centre = (cell + 0.2 + 0.6 * vec2(hash21(id), hash21(id + 17.3))) * 16.0;
-        float on = step(0.4, hash21(id + 5.1)) * step(length(gl_FragCoord.xy - centre), 3.0 + 3.0 * hash21(id + 9.7));
+        vec2 centre = (cell + 0.2 + 0.6 * vec2(hash12(id), hash12(id + 17.3))) * 16.0;
+        float on = step(0.4, hash12(id + 5.1)) * step(length(gl_FragCoord.xy - centre), 3.0 + 3.0 * hash12(id + 9.7));
         o_state = vec4(mix(vec2(1.0, 0.0), DROP, on), 0.0, 1.0);
         return;
     }
@@ -44,7 +44,7 @@ void main()
 
     // A new drop for the first 0.12 s of every 5 s, at a place chosen by the period and the seed.
     float period = floor(u_time / 5.0);
-    vec2 drop = vec2(hash21(vec2(period, u_seed)), hash21(vec2(u_seed, period + 3.1)));
+    vec2 drop = vec2(hash12(vec2(period, u_seed)), hash12(vec2(u_seed, period + 3.1)));
     vec2 d = (v_uv - drop) / u_texel;
     if (u_time - period * 5.0 < 0.12 && dot(d, d) < 36.0) s = DROP;
 

@@ -15,7 +15,7 @@ uniform float u_turn;
 uniform sampler2D u_agents;
 uniform sampler2D u_trail;
 
-#include "hash21.glsl"
+#include "noise.glsl"
 
 void main()
 {
@@ -23,7 +23,7 @@ void main()
     if (u_init == 1)
     {
         vec2 s = id + u_seed * 1000.0;
-        o_agent = vec4(hash21(s), hash21(s + 71.7), 6.2831853 * hash21(s + 19.3), 1.0);
+        o_agent = vec4(hash12(s), hash12(s + 71.7), 6.2831853 * hash12(s + 19.3), 1.0);
         return;
     }
 
@@ -37,7 +37,7 @@ void main()
     float left = texture(u_trail, agent.xy + u_sensorDist * unit * vec2(cos(heading + u_sensorAngle), sin(heading + u_sensorAngle))).r;
     float right = texture(u_trail, agent.xy + u_sensorDist * unit * vec2(cos(heading - u_sensorAngle), sin(heading - u_sensorAngle))).r;
 
-    float chance = hash21(id + fract(u_time * 0.61) * 512.0);
+    float chance = hash12(id + fract(u_time * 0.61) * 512.0);
     if (left > front && right > front) heading += (chance - 0.5) * 2.0 * u_turn;
     else if (left > right && left > front) heading += u_turn;
     else if (right > front) heading -= u_turn;
