@@ -9,6 +9,24 @@ namespace TorroNex.Tests;
 public class EffectRenderTests
 {
     [Theory]
+    [InlineData("attractor")]
+    [InlineData("bio")]
+    [InlineData("nebula")]
+    [InlineData("reaction")]
+    [InlineData("slime")]
+    [InlineData("fluid")]
+    [InlineData("ocean")]
+    [InlineData("clouds")]
+    [InlineData("flow")]
+    [InlineData("neural")]
+    [InlineData("solar")]
+    [InlineData("chrome")]
+    [InlineData("galaxy")]
+    [InlineData("aurora")]
+    [InlineData("crystal")]
+    [InlineData("iridescent")]
+    [InlineData("city")]
+    [InlineData("volcano")]
     [InlineData("test")]
     public void Effect_renders_a_picture_that_is_not_one_flat_colour(string effectId)
     {
