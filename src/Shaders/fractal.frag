@@ -14,7 +14,7 @@ uniform float u_seed;
 
 #include "palette.glsl"
 
-const float CELL = 4.0;
+const float CELL = 4.0;   // lattice period; the corridors run between the cells
 float g_trap;   // orbit trap of the last map() call, used for colouring
 
 // Power-8 Mandelbulb. The angle multiplications are done by squaring unit complex numbers
@@ -52,7 +52,8 @@ float map(vec3 p)
     vec3 q = p - cell * CELL;
     vec3 h = fract(cell * vec3(0.1031, 0.1030, 0.0973) + u_seed);
     h += dot(h, h.yxz + 33.33);
-    vec2 cs = u_shape == 1 ? vec2(1.0, 0.0) : normalize(fract((h.xy + h.yz) * h.zx) - 0.5);   // random, without trig
+    vec2 cs = normalize(fract((h.xy + h.yz) * h.zx) - 0.5);   // a random turn, without trig
+    if (u_shape == 1) cs = vec2(1.0, 0.0);
     q.xz = mat2(cs.x, cs.y, -cs.y, cs.x) * q.xz;
     // Outside the bounding sphere (bulb) or cube (box) the distance to it is enough, and the
     // fractal loops run zero times: a software rasteriser runs both sides of a branch, but
@@ -81,7 +82,7 @@ void main()
     vec3 ro = path(s);
     vec3 ta = path(s + 1.5);
     // Bank into the turn: roll with the path's sideways curvature.
-    float roll = -2.0 * (path(s + 0.8).x - 2.0 * ro.x + path(s - 0.8).x) / 0.64;
+    float roll = -12.0 * (path(s + 0.8).x - 2.0 * ro.x + path(s - 0.8).x) / 0.64;
     vec2 uv = (v_uv * u_res - 0.5 * u_res) / u_res.y;
     vec3 rd = lookAt(ro, ta, roll) * normalize(vec3(uv, 1.3));
 

@@ -2,8 +2,9 @@
 // Kleinian Cathedral: a flight through a pseudo-Kleinian limit set. Space is folded into a
 // repeating cube, turned by the fold angle and inverted in a sphere, again and again, which
 // hollows it into cages, arches and filigree roofs. Segments of that space are stacked along
-// an endless stair, and the camera climbs it through a carved nave. Orbit-trap occlusion,
-// glow where rays graze the stone and a thick, lit haze.
+// an endless stair, and the camera climbs it through a carved nave. Occlusion shading, glowing
+// filigree where the orbit trap is tight, glow where rays graze the stone and a thick haze lit
+// by a low sun.
 in vec2 v_uv;
 out vec4 o_color;
 uniform float u_time;

@@ -3,8 +3,9 @@
 // u_scale) stacked into towers, with straight corridors in the gaps between them. The box is
 // cut off after a few folds and ended with a box primitive, so it shows its lacy "boxes and
 // pillars" level rather than the sheets and blobs that fill it at full depth. Every few cells
-// the corridor opens into a chamber. Away from the corridor the structure is split along a grid
-// whose gaps widen with distance, so it breaks up into swarms of floating shards.
+// the corridor opens into a chamber. With distance from the camera the structure is split along
+// a grid whose gaps widen, so far away it breaks up into swarms of floating shards that close
+// up into solid walls as the flight approaches.
 in vec2 v_uv;
 out vec4 o_color;
 uniform float u_time;
@@ -19,6 +20,7 @@ uniform float u_seed;
 const float CELL = 11.0;     // lattice period; each cube is 8 wide, leaving 3-wide corridors
 const float SHARD = 2.0;     // size of the shard grid
 float g_trap;                // orbit trap of the last map() call, used for colouring
+vec3 g_cam;                  // the camera position
 
 float sdBox(vec3 p, vec3 b)
 {
@@ -30,13 +32,19 @@ float sdBox(vec3 p, vec3 b)
 
 float map(vec3 p)
 {
-    vec3 q = mod(p, CELL) - 0.5 * CELL;                         // one cube per cell
+    vec3 id = floor(p / CELL);
+    vec3 q = p - (id + 0.5) * CELL;                              // one cube per cell...
     float d = mandelbox(q * 0.5, u_scale, 4, g_trap) * 2.0;
+    // ...but about a third of the cells stay empty, opening halls and views into the distance.
+    // Their distance is to the cell wall, plus the 1.5 gap before the next cube.
+    vec3 h = fract(id * vec3(0.1031, 0.1030, 0.0973) + u_seed);
+    h += dot(h, h.yxz + 33.33);
+    if (fract((h.x + h.y) * h.z) < 0.35) d = 0.5 * CELL + 1.5 - max(abs(q.x), max(abs(q.y), abs(q.z)));
     // A chamber: every fourth cell along the corridor, the cubes around it are hollowed out.
     float chamber = sdBox(vec3(p.xy, mod(p.z, 4.0 * CELL) - 2.0 * CELL), vec3(7.0, 6.0, 4.0));
     d = max(d, -chamber);
-    // Shards: keep only a shrinking box inside each grid cell, more so farther from the corridor.
-    float far = smoothstep(2.0, 16.0, length(p.xy));
+    // Shards: keep only a shrinking box inside each grid cell, the smaller the farther away.
+    float far = smoothstep(5.0, 32.0, distance(p, g_cam));
     vec3 s = mod(p, SHARD) - 0.5 * SHARD;
     return max(d, sdBox(s, vec3(0.5 * SHARD - 0.42 * SHARD * far)));
 }
@@ -47,6 +55,7 @@ void main()
 {
     float z = -u_time * 1.2 - u_seed * 300.0;
     vec3 ro = vec3(0.8 * sin(z * 0.11), 0.6 * sin(z * 0.07 + 1.0), z);
+    g_cam = ro;
     vec3 ta = vec3(1.6 * sin((z - 3.0) * 0.11), 0.6 * sin((z - 3.0) * 0.07 + 1.0) - 0.3, z - 3.0);
     float roll = 0.25 * sin(z * 0.05);
     vec2 uv = (v_uv * u_res - 0.5 * u_res) / u_res.y;

@@ -14,14 +14,15 @@ uniform float u_seed;
 
 #include "palette.glsl"
 
+// Points on the boundary of the set, with structure at every depth float precision reaches.
 const int N_TARGETS = 6;
 const vec2 TARGETS[N_TARGETS] = vec2[](
-    vec2(-0.743643887, 0.131825904),   // seahorse valley
-    vec2(-0.101096364, 0.956286511),   // tip of a Misiurewicz branch
-    vec2(-1.250660000, 0.020120000),   // antenna minibrot region
-    vec2(0.001643722, -0.822467633),   // spiral arm
-    vec2(-0.235125000, 0.827215000),   // elephant spirals
-    vec2(0.360240443, -0.641313061));  // double spirals
+    vec2(-0.743643887, 0.131825904),   // in seahorse valley
+    vec2(-0.101096364, 0.956286511),
+    vec2(-1.250660000, 0.020120000),
+    vec2(0.001643722, -0.822467633),
+    vec2(-0.235125000, 0.827215000),
+    vec2(0.360240443, -0.641313061));
 const float DIVE_SECONDS = 36.0, FADE_SECONDS = 3.0;
 
 // Colour of the Mandelbrot set at c (view of height 'scale'), with a gentle colour drift.

@@ -34,7 +34,7 @@ vec3 calcNormal(vec3 p, float e)
                    + k.yxy * map(p + k.yxy * e) + k.xxx * map(p + k.xxx * e));
 }
 
-// Penumbra-style soft shadow toward light direction l over at most tMax units in 12 steps;
+// Penumbra-style soft shadow toward light direction l over at most tMax units in 8 steps;
 // k sets the penumbra sharpness.
 float softShadow(vec3 p, vec3 l, float k, float tMax)
 {
