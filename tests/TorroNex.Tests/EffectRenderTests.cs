@@ -9,9 +9,13 @@ namespace TorroNex.Tests;
 public class EffectRenderTests
 {
     [Theory]
+    [InlineData("fractal")]
     [InlineData("attractor")]
     [InlineData("bio")]
+    [InlineData("blackhole")]
     [InlineData("nebula")]
+    [InlineData("kleinian")]
+    [InlineData("quaternion")]
     [InlineData("reaction")]
     [InlineData("slime")]
     [InlineData("fluid")]
@@ -24,7 +28,9 @@ public class EffectRenderTests
     [InlineData("galaxy")]
     [InlineData("aurora")]
     [InlineData("crystal")]
+    [InlineData("mandelzoom")]
     [InlineData("iridescent")]
+    [InlineData("mandelbox")]
     [InlineData("city")]
     [InlineData("volcano")]
     [InlineData("test")]
