@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Runtime.InteropServices;
 using OpenTK;
 using OpenTK.Graphics;
@@ -35,8 +36,9 @@ public sealed class GlContext : IDisposable
         _context = Glx.CreateCoreContext(_display);
         _control = Control.FromHandle(windowHandle);
         // A window of another process (the preview pane) keeps its size; one of ours is followed.
-        Native.GetClientSize(windowHandle, out var size);
+        Size size;
         if (_control != null) size = _control.ClientSize;
+        else Native.GetClientSize(windowHandle, out size);
         _window = Glx.XCreateSimpleWindow(_display, windowHandle, 0, 0, Math.Max(1, size.Width), Math.Max(1, size.Height), 0, 0, 0);
         Glx.XMapWindow(_display, _window);
         if (_control != null) _control.Resize += OnResize;
