@@ -43,4 +43,14 @@ public class EffectRenderTests
             .Distinct().Take(2).Count();
         Assert.Equal(2, distinct);
     }
+
+    [Fact]
+    public void Flow_trails_build_up_over_frames_like_a_long_exposure()
+    {
+        static double Mean(byte[] bgra) => bgra.Where((_, i) => i % 4 != 3).Average(b => b);
+        var registry = EffectCatalog.Create();
+        double first = Mean(ScreenshotHost.Render(registry, new SaverSettings(), "flow", 960, 540, 1));
+        double later = Mean(ScreenshotHost.Render(registry, new SaverSettings(), "flow", 960, 540, 20));
+        Assert.True(later > 3 * first, $"mean {first} after one frame, {later} after twenty");
+    }
 }
