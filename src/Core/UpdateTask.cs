@@ -80,6 +80,7 @@ public static class UpdateTask
     private static void RunSchtasks(string args)
     {
         var psi = new ProcessStartInfo("schtasks.exe", args) { UseShellExecute = false, CreateNoWindow = true };
-        Process.Start(psi)?.WaitForExit();
+        using var p = Process.Start(psi);
+        p?.WaitForExit();
     }
 }
