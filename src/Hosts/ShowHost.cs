@@ -370,9 +370,10 @@ public static class ShowHost
             {
                 int i = Mod(index + k, n);
                 if (_broken.Contains(i)) continue;
+                IEffect? effect = null;
                 try
                 {
-                    var effect = _registry.Create(_rotation[i]);
+                    effect = _registry.Create(_rotation[i]);
                     effect.Initialize(new EffectContext
                     {
                         Shaders = _shaders,
@@ -385,6 +386,7 @@ public static class ShowHost
                 }
                 catch (Exception ex)
                 {
+                    effect?.Dispose();
                     _broken.Add(i);
                     Core.Log.Error($"init effect '{_rotation[i]}'", ex);
                 }

@@ -38,13 +38,14 @@ public static class WindowHost
                 index = ((i % descriptors.Count) + descriptors.Count) % descriptors.Count;
                 settings.EffectId = descriptors[index].Id;
                 ctx.MakeCurrent();
+                IEffect? next = null;
                 try
                 {
                     var shaders = new ShaderLibrary();
                     // The new effect is fully initialised before the old one is disposed. On a
                     // shader error, the previous effect keeps running and the error shows in the
                     // title.
-                    var next = registry.Create(settings.EffectId);
+                    next = registry.Create(settings.EffectId);
                     next.Initialize(new EffectContext { Shaders = shaders, Seed = 0x1234, Settings = settings });
                     effect?.Dispose();
                     effect = next;
@@ -54,6 +55,7 @@ public static class WindowHost
                 }
                 catch (Exception ex)
                 {
+                    next?.Dispose();
                     // Only the first line of the message is kept, so it fits in the title bar.
                     status = $"  SHADER ERROR: {ex.Message.Split('\n')[0]}";
                 }
