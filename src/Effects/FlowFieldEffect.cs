@@ -113,11 +113,11 @@ public sealed class FlowFieldEffect : IEffect
             _clearAccum = false;
         }
         GL.Enable(EnableCap.Blend);
-        // With Zero / OneMinusSrcColor the destination becomes dst × (1 − 0.13) = dst × 0.87 each
-        // frame, so old trails fade slowly.
-        GL.BlendFunc(BlendingFactorSrc.Zero, BlendingFactorDest.OneMinusSrcColor);   // multiply toward dark
+        // With Zero / SrcColor the destination becomes dst × 0.87 each frame, so old trails fade
+        // slowly.
+        GL.BlendFunc(BlendingFactorSrc.Zero, BlendingFactorDest.SrcColor);            // multiply toward dark
         _fill.Use();
-        _fill.Set("u_color", new OpenTK.Vector4(0.13f, 0.13f, 0.13f, 1f));
+        _fill.Set("u_color", new OpenTK.Vector4(0.87f, 0.87f, 0.87f, 1f));
         GL.DrawArrays(PrimitiveType.Triangles, 0, 3);
 
         // With One/One every point adds its colour, so overlapping particles brighten the same
