@@ -38,7 +38,7 @@ void placeBlobs()
     }
 }
 
-float scene(vec3 p)
+float map(vec3 p)
 {
     float d = 1e5;
     for (int i = 0; i < BLOBS; i++)
@@ -46,12 +46,7 @@ float scene(vec3 p)
     return d + 0.03 * sin(p.x * 6.0 + u_time) * sin(p.y * 5.0 - u_time * 0.7) * sin(p.z * 7.0);
 }
 
-vec3 normalAt(vec3 p)
-{
-    const vec2 e = vec2(0.002, -0.002);
-    return normalize(e.xyy * scene(p + e.xyy) + e.yyx * scene(p + e.yyx) +
-                     e.yxy * scene(p + e.yxy) + e.xxx * scene(p + e.xxx));
-}
+#include "raymarch.glsl"
 
 // The studio around the blobs: a bright palette sky over a dark floor, split by a sharp, glowing
 // horizon, with a white light strip overhead.
@@ -82,13 +77,13 @@ void main()
     float t = b * b > c ? max(-b - sqrt(b * b - c), 0.5) : 12.0;
     for (int i = 0; i < STEPS; i++)
     {
-        float d = scene(ro + rd * t);
+        float d = map(ro + rd * t);
         if (d < 0.001 * t || t > 12.0) break;
         t += d * 0.85;
     }
     if (t < 12.0)
     {
-        vec3 n = normalAt(ro + rd * t);
+        vec3 n = calcNormal(ro + rd * t, 0.002);
         vec3 r = reflect(rd, n);
         float fresnel = 0.6 + 0.4 * pow(1.0 - max(dot(n, -rd), 0.0), 5.0);
         col = environment(r) * fresnel;

@@ -30,7 +30,7 @@ mat3 rotation(float yaw, float tilt)
 }
 
 // Signed distance (a safe bound outside, exact inside) to a hexagonal prism with pointed ends.
-float crystal(vec3 p)
+float map(vec3 p)
 {
     vec3 q = abs(spin * p);
     const vec2 k = vec2(-0.8660254, 0.5);
@@ -38,12 +38,7 @@ float crystal(vec3 p)
     return max(q.z - 0.5, q.z * 0.8 + q.y * 0.6 - 0.9);
 }
 
-vec3 normalAt(vec3 p)
-{
-    const vec2 e = vec2(0.001, -0.001);
-    return normalize(e.xyy * crystal(p + e.xyy) + e.yyx * crystal(p + e.yyx)
-                   + e.yxy * crystal(p + e.yxy) + e.xxx * crystal(p + e.xxx));
-}
+#include "raymarch.glsl"
 
 // White light around the crystal: the beam's bright source, a lattice of bright light strips
 // and a dim glow that grows upwards.
@@ -89,17 +84,17 @@ void main()
         float t = -b - sqrt(b * b - c), d = 1.0;
         for (int i = 0; i < MARCH_STEPS && d > 0.001 && t < 7.0; i++)
         {
-            d = crystal(ro + rd * t);
+            d = map(ro + rd * t);
             t += d;
         }
         if (d <= 0.001)
         {
-            vec3 pos = ro + rd * t, n = normalAt(pos);
+            vec3 pos = ro + rd * t, n = calcNormal(pos, 0.001);
             float fresnel = 0.04 + 0.96 * pow(1.0 - max(dot(-rd, n), 0.0), 5.0);
             // Follow the middle colour through the glass to find where light leaves it.
             vec3 inside = refract(rd, n, 1.0 / 1.5), q = pos - n * 0.002;
-            for (int i = 0; i < INNER_STEPS; i++) q += inside * max(-crystal(q), 0.01);
-            vec3 exitNormal = -normalAt(q);
+            for (int i = 0; i < INNER_STEPS; i++) q += inside * max(-map(q), 0.01);
+            vec3 exitNormal = -calcNormal(q, 0.001);
             // Each band bends by its own index of refraction and takes its colour from the palette.
             vec3 light = vec3(0.0), weight = vec3(0.0);
             for (int i = 0; i < BANDS; i++)

@@ -1,4 +1,4 @@
-// Shared sphere-tracing helpers for the raymarched fractals. The including shader defines
+// Shared sphere-tracing helpers for the raymarched scenes. The including shader defines
 // float map(vec3 p), a distance estimate, before its #include "raymarch.glsl" line.
 
 // Camera basis looking from ro at ta, rolled by roll radians about the view axis.
