@@ -106,16 +106,16 @@ public static class SettingsSerializer
         var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             ["EffectId"] = s.EffectId,
-            ["Speed"] = F(s.Speed),
+            ["Speed"] = Format(s.Speed),
             ["Palette"] = s.Palette,
-            ["Brightness"] = F(s.Brightness),
-            ["QualityScale"] = F(s.QualityScale),
+            ["Brightness"] = Format(s.Brightness),
+            ["QualityScale"] = Format(s.QualityScale),
             ["FpsCap"] = s.FpsCap.ToString(System.Globalization.CultureInfo.InvariantCulture),
             ["ShuffleSeconds"] = s.ShuffleSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture),
             ["ShuffleExcluded"] = s.ShuffleExcluded
         };
         foreach (var (key, value) in s.EffectParams)
-            map[ParamPrefix + key] = F(value);
+            map[ParamPrefix + key] = Format(value);
         return map;
     }
 
@@ -131,9 +131,9 @@ public static class SettingsSerializer
             s.EffectId = effectId;
         if (map.TryGetValue("Palette", out var palette) && !string.IsNullOrWhiteSpace(palette))
             s.Palette = palette;
-        if (map.TryGetValue("Speed", out var speed)) s.Speed = PF(speed, s.Speed);
-        if (map.TryGetValue("Brightness", out var brightness)) s.Brightness = PF(brightness, s.Brightness);
-        if (map.TryGetValue("QualityScale", out var quality)) s.QualityScale = PF(quality, s.QualityScale);
+        if (map.TryGetValue("Speed", out var speed)) s.Speed = ParseFloat(speed, s.Speed);
+        if (map.TryGetValue("Brightness", out var brightness)) s.Brightness = ParseFloat(brightness, s.Brightness);
+        if (map.TryGetValue("QualityScale", out var quality)) s.QualityScale = ParseFloat(quality, s.QualityScale);
         if (map.TryGetValue("FpsCap", out var fps) &&
             int.TryParse(fps, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var fpsValue))
             s.FpsCap = fpsValue;
@@ -159,12 +159,12 @@ public static class SettingsSerializer
     /// Floats are widened to double before "R" formatting, so 1.1f is written as
     /// "1.100000023841858" and parses back to the same float.
     /// </summary>
-    private static string F(double v) => v.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+    private static string Format(double v) => v.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Uses invariant culture: "1.5" parses in any locale, while "1,5" falls back.
     /// </summary>
-    private static float PF(string text, float fallback) =>
+    private static float ParseFloat(string text, float fallback) =>
         float.TryParse(text, System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : fallback;
 }

@@ -128,13 +128,13 @@ public sealed class BioGrowthEffect : IEffect
 
         // Past Grow this stays at 1, so hold and dissolve keep the full plant's count.
         float progress = System.Math.Clamp(e / Grow, 0f, 1f);   // segments placed
-        bool evolving = e > Grow + Hold;                        // dissolving → next plant
+        bool dissolving = e > Grow + Hold;                      // dissolving → next plant
         // Example: 10,000 segments at e = 5.5 gives progress 0.5 and 5,000 segments drawn.
         int drawCount = (int)(_segmentCount * progress);
 
         // The decay factor is applied every frame, so lines drawn earlier fade; 0.9 during
         // dissolve lets the plant melt away with nothing added.
-        float streakAlpha = evolving ? 0.9f : 0.82f;
+        float streakAlpha = dissolving ? 0.9f : 0.82f;
         // subtle wind sway (applied in the shader)
         float sway = 0.05f * MathF.Sin((float)frame.Time * 0.6f + _seed % 7);
 
@@ -163,7 +163,7 @@ public sealed class BioGrowthEffect : IEffect
         GL.DrawArrays(PrimitiveType.Triangles, 0, 3);
 
         // add the grown segments; dissolve phase adds nothing
-        if (!evolving && drawCount > 0)
+        if (!dissolving && drawCount > 0)
         {
             // Additive blending, so the redrawn segments saturate against the decay and
             // overlapping branches brighten.

@@ -89,7 +89,7 @@ public sealed class StrangeAttractorEffect : IEffect
 
     public void RenderFrame(in FrameInfo frame)
     {
-        SaverSettingsRead(in frame, out int att, out float fade, out float intensity);
+        ReadSettings(in frame, out int att, out float fade, out float intensity);
         if (att != _attractor)
         {
             _attractor = att;
@@ -163,7 +163,7 @@ public sealed class StrangeAttractorEffect : IEffect
         GL.DrawArrays(PrimitiveType.Triangles, 0, 3);
     }
 
-    private static void SaverSettingsRead(in FrameInfo frame, out int attractor, out float fade, out float intensity)
+    private static void ReadSettings(in FrameInfo frame, out int attractor, out float fade, out float intensity)
     {
         var settings = frame.Settings;
         // The literal "attractor" is the same as Id. The clamp to 0..3 matches the four entries in
