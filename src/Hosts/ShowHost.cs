@@ -30,10 +30,10 @@ public static class ShowHost
             // The task's exception is never observed, so a failed update check cannot break the
             // saver.
             return Core.UpdateService.RunUpdateCheckAsync(
-                new Core.RegistrySettingsStore("Software\\TorroNex"), false);
+                new Core.RegistrySettingsStore(RegistrySettingsStore.DefaultKeyPath), false);
         });
 
-        bool shuffle = string.Equals(settings.EffectId, "shuffle",
+        bool shuffle = string.Equals(settings.EffectId, SaverSettings.ShuffleId,
             StringComparison.OrdinalIgnoreCase);
 
         // The effect with id "test" is never shown by the saver, even when it is the only one

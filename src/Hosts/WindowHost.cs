@@ -78,8 +78,8 @@ public static class WindowHost
                     case Keys.Space: paused = !paused; break;
                     // The bracket keys scale speed by 0.8 or 1.25 within 0.1 to 4. From 1.0, three
                     // presses of ] give about 1.95.
-                    case Keys.OemOpenBrackets: settings.Speed = Math.Max(0.1f, settings.Speed * 0.8f); break;
-                    case Keys.OemCloseBrackets: settings.Speed = Math.Min(4f, settings.Speed * 1.25f); break;
+                    case Keys.OemOpenBrackets: settings.Speed = Math.Max(SaverSettings.SpeedMin, settings.Speed * 0.8f); break;
+                    case Keys.OemCloseBrackets: settings.Speed = Math.Min(SaverSettings.SpeedMax, settings.Speed * 1.25f); break;
                     default:
                         if (e.KeyCode >= Keys.D1 && e.KeyCode <= Keys.D9)
                         {
