@@ -34,7 +34,7 @@ public sealed class BioGrowthEffect : IEffect
     /// Grown only, never shrunk, so a smaller plant reuses the larger array and only the first
     /// _segmentCount * 6 floats are valid.
     /// </summary>
-    private float[] _verts = System.Array.Empty<float>();
+    private float[] _verts = Array.Empty<float>();
     /// <summary>
     /// -1 forces a build on the first frame, since no species index is negative.
     /// </summary>
@@ -105,7 +105,7 @@ public sealed class BioGrowthEffect : IEffect
     {
         var settings = frame.Settings;
         float speed = (float)settings.GetParam(Id, "growthSpeed", 1.0);
-        int pinned = (int)System.Math.Round(settings.GetParam(Id, "species", 0.0));
+        int pinned = (int)Math.Round(settings.GetParam(Id, "species", 0.0));
 
         double t = frame.Time * speed;
         // Example: t = 40 at speed 1 gives cycle 2 and e = 1, one second into growing the third
@@ -127,7 +127,7 @@ public sealed class BioGrowthEffect : IEffect
         }
 
         // Past Grow this stays at 1, so hold and dissolve keep the full plant's count.
-        float progress = System.Math.Clamp(e / Grow, 0f, 1f);   // segments placed
+        float progress = Math.Clamp(e / Grow, 0f, 1f);   // segments placed
         bool dissolving = e > Grow + Hold;                      // dissolving → next plant
         // Example: 10,000 segments at e = 5.5 gives progress 0.5 and 5,000 segments drawn.
         int drawCount = (int)(_segmentCount * progress);
@@ -174,7 +174,7 @@ public sealed class BioGrowthEffect : IEffect
             _lines.Set("u_scale", _fitScale);
             _lines.Set("u_aspect", _accum.Height == 0 ? 1f : (float)_accum.Width / _accum.Height);
             _lines.Set("u_offset", new Vector2(0f, -0.05f));
-            _lines.Set("u_palette", Rendering.Palettes.IndexOf(settings.Palette));
+            _lines.Set("u_palette", Palettes.IndexOf(settings.Palette));
             _lines.Set("u_intensity", 0.5f * settings.Brightness);
             GL.BindVertexArray(_vao);
             // Two vertices per segment, so the first drawCount segments in build order are drawn.
@@ -212,7 +212,7 @@ public sealed class BioGrowthEffect : IEffect
         {
             // Capacity is capped at 350,000 so the first guess never reserves more than the
             // expansion budget.
-            var sb = new System.Text.StringBuilder(System.Math.Min(current.Length * 3, 350_000));
+            var sb = new System.Text.StringBuilder(Math.Min(current.Length * 3, 350_000));
             foreach (char c in current)
             {
                 // Characters with no rule, such as X, '+', '-' and brackets, are copied through

@@ -47,7 +47,7 @@ public sealed class BlackHoleEffect : IEffect
         _program.Use();
         _program.Set("u_time", (float)frame.Time);
         _program.Set("u_res", frame.Resolution);
-        _program.Set("u_palette", Rendering.Palettes.IndexOf(settings.Palette));
+        _program.Set("u_palette", Palettes.IndexOf(settings.Palette));
         _program.Set("u_brightness", settings.Brightness);
         _program.Set("u_diskBright", (float)settings.GetParam(Id, "diskBright", 1.2));
         _program.Set("u_spin", (float)settings.GetParam(Id, "spin", 1.0));

@@ -49,7 +49,7 @@ public sealed class ChromeEffect : IEffect
         // animation.
         _program.Set("u_time", (float)frame.Time * speed);
         _program.Set("u_res", frame.Resolution);
-        _program.Set("u_palette", Rendering.Palettes.IndexOf(settings.Palette));
+        _program.Set("u_palette", Palettes.IndexOf(settings.Palette));
         _program.Set("u_brightness", settings.Brightness);
         _program.Set("u_spread", (float)settings.GetParam(Id, "spread", 1.4));
         // Only the low 16 bits are used, giving a seed value in 0..1.

@@ -48,7 +48,7 @@ public sealed class CityEffect : IEffect
         // Flight speed scales the shader clock, so all motion in the scene speeds up together.
         _program.Set("u_time", (float)frame.Time * speed);
         _program.Set("u_res", frame.Resolution);
-        _program.Set("u_palette", Rendering.Palettes.IndexOf(settings.Palette));
+        _program.Set("u_palette", Palettes.IndexOf(settings.Palette));
         _program.Set("u_brightness", settings.Brightness);
         // The haze slider is passed to the shader under the name u_density.
         _program.Set("u_density", (float)settings.GetParam(Id, "haze", 1.0));

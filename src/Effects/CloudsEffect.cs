@@ -48,7 +48,7 @@ public sealed class CloudsEffect : IEffect
         // u_speed.
         _program.Set("u_time", (float)frame.Time);
         _program.Set("u_res", frame.Resolution);
-        _program.Set("u_palette", Rendering.Palettes.IndexOf(settings.Palette));
+        _program.Set("u_palette", Palettes.IndexOf(settings.Palette));
         _program.Set("u_brightness", settings.Brightness);
         // The default 0.42 matches the slider's default, which sits inside its 0.2 to 0.7 range.
         _program.Set("u_coverage", (float)settings.GetParam(Id, "coverage", 0.42));

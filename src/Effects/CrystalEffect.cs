@@ -48,7 +48,7 @@ public sealed class CrystalEffect : IEffect
         // The spin slider scales the shader clock, so rotation speed follows it.
         _program.Set("u_time", (float)frame.Time * speed);
         _program.Set("u_res", frame.Resolution);
-        _program.Set("u_palette", Rendering.Palettes.IndexOf(settings.Palette));
+        _program.Set("u_palette", Palettes.IndexOf(settings.Palette));
         _program.Set("u_brightness", settings.Brightness);
         // The rainbow-split slider is passed to the shader as u_disp.
         _program.Set("u_disp", (float)settings.GetParam(Id, "dispersion", 1.0));

@@ -53,9 +53,9 @@ public sealed class MandelZoomEffect : IEffect
         _program.Set("u_depth", (float)s.GetParam(Id, "depth", 11.0));
         // Only the low 16 bits of the seed are used, mapped to 0..1: 0x0000 gives 0, 0x8000 gives
         // about 0.5 and 0xFFFF gives 1. Seeds 65536 apart look identical.
-        _program.Set("u_seed", (float)(_seed & 0xFFFF) / 65535f);
+        _program.Set("u_seed", (_seed & 0xFFFF) / 65535f);
         GL.BindVertexArray(_vao);
-        GL.DrawArrays(OpenTK.Graphics.OpenGL4.PrimitiveType.Triangles, 0, 3);
+        GL.DrawArrays(PrimitiveType.Triangles, 0, 3);
     }
 
     public void Dispose()

@@ -45,9 +45,9 @@ public sealed class NebulaEffect : IEffect
         _program.Set("u_drift", (float)s.GetParam(Id, "drift", 1.0));
         // Low 16 bits of the seed scaled to 0..1, for example 0x8000 gives about 0.5. Seeds that
         // differ only above bit 15 render the same.
-        _program.Set("u_seed", (float)(_seed & 0xFFFF) / 65535f);
+        _program.Set("u_seed", (_seed & 0xFFFF) / 65535f);
         GL.BindVertexArray(_vao);
-        GL.DrawArrays(OpenTK.Graphics.OpenGL4.PrimitiveType.Triangles, 0, 3);
+        GL.DrawArrays(PrimitiveType.Triangles, 0, 3);
     }
 
     public void Dispose()

@@ -307,7 +307,7 @@ public sealed class NeuralNetEffect : IEffect
     {
         int vbo = GL.GenBuffer();
         GL.BindBuffer(BufferTarget.ArrayBuffer, vbo);
-        GL.BufferData(BufferTarget.ArrayBuffer, data.Length * sizeof(float), data, OpenTK.Graphics.OpenGL4.BufferUsageHint.StaticDraw);
+        GL.BufferData(BufferTarget.ArrayBuffer, data.Length * sizeof(float), data, BufferUsageHint.StaticDraw);
         int vao = GL.GenVertexArray();
         GL.BindVertexArray(vao);
         GL.EnableVertexAttribArray(0);
@@ -321,7 +321,7 @@ public sealed class NeuralNetEffect : IEffect
     {
         int vbo = GL.GenBuffer();
         GL.BindBuffer(BufferTarget.ArrayBuffer, vbo);
-        GL.BufferData(BufferTarget.ArrayBuffer, data.Length * sizeof(float), data, OpenTK.Graphics.OpenGL4.BufferUsageHint.StaticDraw);
+        GL.BufferData(BufferTarget.ArrayBuffer, data.Length * sizeof(float), data, BufferUsageHint.StaticDraw);
         int vao = GL.GenVertexArray();
         GL.BindVertexArray(vao);
         GL.EnableVertexAttribArray(0);

@@ -39,9 +39,9 @@ public sealed class OceanEffect : IEffect
         _program.Set("u_brightness", s.Brightness);
         _program.Set("u_choppy", (float)s.GetParam(Id, "choppy", 3.5));
         _program.Set("u_wind", (float)s.GetParam(Id, "wind", 1.0));
-        _program.Set("u_seed", (float)(_seed & 0xFFFF) / 65535f);
+        _program.Set("u_seed", (_seed & 0xFFFF) / 65535f);
         GL.BindVertexArray(_vao);
-        GL.DrawArrays(OpenTK.Graphics.OpenGL4.PrimitiveType.Triangles, 0, 3);
+        GL.DrawArrays(PrimitiveType.Triangles, 0, 3);
     }
 
     public void Dispose()

@@ -39,9 +39,9 @@ public sealed class QuaternionJuliaEffect : IEffect
         _program.Set("u_brightness", s.Brightness);
         _program.Set("u_camSpeed", (float)s.GetParam(Id, "camSpeed", 1.0));
         _program.Set("u_morph", (float)s.GetParam(Id, "morph", 1.0));
-        _program.Set("u_seed", (float)(_seed & 0xFFFF) / 65535f);
+        _program.Set("u_seed", (_seed & 0xFFFF) / 65535f);
         GL.BindVertexArray(_vao);
-        GL.DrawArrays(OpenTK.Graphics.OpenGL4.PrimitiveType.Triangles, 0, 3);
+        GL.DrawArrays(PrimitiveType.Triangles, 0, 3);
     }
 
     public void Dispose()

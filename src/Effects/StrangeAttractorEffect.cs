@@ -257,7 +257,7 @@ public sealed class StrangeAttractorEffect : IEffect
         // Sparse recycle keeps the attractor circulating.
         int recycle = 43;
         for (int i = 0; i < recycle; i++)
-            Reseed(att, (_rng.Next(N)) * 3);
+            Reseed(att, _rng.Next(N) * 3);
     }
 
     private void SeedAll(int att)

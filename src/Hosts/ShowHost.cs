@@ -2,6 +2,7 @@ using System.Diagnostics;
 using TorroNex.Core;
 using TorroNex.Interop;
 using TorroNex.Rendering;
+using OpenTK.Graphics.OpenGL4;
 
 namespace TorroNex.Hosts;
 
@@ -26,11 +27,11 @@ public static class ShowHost
         // never blocks the screensaver.
         _ = Task.Run(() =>
         {
-            Core.UpdateTask.Ensure();
+            UpdateTask.Ensure();
             // The task's exception is never observed, so a failed update check cannot break the
             // saver.
-            return Core.UpdateService.RunUpdateCheckAsync(
-                new Core.RegistrySettingsStore(RegistrySettingsStore.DefaultKeyPath), false);
+            return UpdateService.RunUpdateCheckAsync(
+                new RegistrySettingsStore(RegistrySettingsStore.DefaultKeyPath), false);
         });
 
         bool shuffle = string.Equals(settings.EffectId, SaverSettings.ShuffleId,
@@ -74,7 +75,7 @@ public static class ShowHost
             Cursor.Show();
             foreach (var m in monitors) m.Dispose();
             // This runs last, after every GL context and window is gone.
-            Core.UpdateService.ApplyPendingOnExit();
+            UpdateService.ApplyPendingOnExit();
         }
     }
 
@@ -174,7 +175,7 @@ public static class ShowHost
             {
                 // Only the first failure in a run is logged, so a constant failure cannot flood
                 // the log. Any successful frame resets the count.
-                if (failures++ == 0) Core.Log.Error("render loop", ex);
+                if (failures++ == 0) Log.Error("render loop", ex);
                 // Still quit on mouse even if GL is wedged.
                 if (failures > 300) quit = true;
             }
@@ -255,7 +256,7 @@ public static class ShowHost
             _fixedIndex = fixedIndex;
             _offset = offset;
             _crossfade = _shaders.LoadFullscreen("crossfade.frag");
-            _quadVao = OpenTK.Graphics.OpenGL4.GL.GenVertexArray();
+            _quadVao = GL.GenVertexArray();
         }
 
         public static MonitorView Create(Screen screen, EffectRegistry registry,
@@ -388,7 +389,7 @@ public static class ShowHost
                 {
                     effect?.Dispose();
                     _broken.Add(i);
-                    Core.Log.Error($"init effect '{_rotation[i]}'", ex);
+                    Log.Error($"init effect '{_rotation[i]}'", ex);
                 }
             }
             var fallback = new ClearEffect();
@@ -423,9 +424,9 @@ public static class ShowHost
             }
 
             slot.Target.BindForRender();
-            OpenTK.Graphics.OpenGL4.GL.ClearColor(0f, 0f, 0f, 1f);
-            OpenTK.Graphics.OpenGL4.GL.Clear(OpenTK.Graphics.OpenGL4.ClearBufferMask.ColorBufferBit
-                | OpenTK.Graphics.OpenGL4.ClearBufferMask.DepthBufferBit);
+            GL.ClearColor(0f, 0f, 0f, 1f);
+            GL.Clear(ClearBufferMask.ColorBufferBit
+                | ClearBufferMask.DepthBufferBit);
 
             try
             {
@@ -445,7 +446,7 @@ public static class ShowHost
                 // A render failure marks the effect broken but keeps this frame. The next
                 // DesiredIndex moves on, and the crossfade hides the change.
                 if (_broken.Add(slot.Index))
-                    Core.Log.Error($"render effect '{_rotation[slot.Index]}'", ex);
+                    Log.Error($"render effect '{_rotation[slot.Index]}'", ex);
             }
         }
 
@@ -460,21 +461,21 @@ public static class ShowHost
                 return;
             }
 
-            OpenTK.Graphics.OpenGL4.GL.BindFramebuffer(OpenTK.Graphics.OpenGL4.FramebufferTarget.Framebuffer, 0);
-            OpenTK.Graphics.OpenGL4.GL.Viewport(0, 0, w, h);
-            OpenTK.Graphics.OpenGL4.GL.Disable(OpenTK.Graphics.OpenGL4.EnableCap.Blend);
+            GL.BindFramebuffer(FramebufferTarget.Framebuffer, 0);
+            GL.Viewport(0, 0, w, h);
+            GL.Disable(EnableCap.Blend);
             _crossfade.Use();
-            OpenTK.Graphics.OpenGL4.GL.ActiveTexture(OpenTK.Graphics.OpenGL4.TextureUnit.Texture0);
-            OpenTK.Graphics.OpenGL4.GL.BindTexture(OpenTK.Graphics.OpenGL4.TextureTarget.Texture2D, a.ColorTexture);
+            GL.ActiveTexture(TextureUnit.Texture0);
+            GL.BindTexture(TextureTarget.Texture2D, a.ColorTexture);
             _crossfade.Set("u_a", 0);
-            OpenTK.Graphics.OpenGL4.GL.ActiveTexture(OpenTK.Graphics.OpenGL4.TextureUnit.Texture1);
-            OpenTK.Graphics.OpenGL4.GL.BindTexture(OpenTK.Graphics.OpenGL4.TextureTarget.Texture2D, b.ColorTexture);
+            GL.ActiveTexture(TextureUnit.Texture1);
+            GL.BindTexture(TextureTarget.Texture2D, b.ColorTexture);
             _crossfade.Set("u_b", 1);
             _crossfade.Set("u_mix", mix);
-            OpenTK.Graphics.OpenGL4.GL.BindVertexArray(_quadVao);
+            GL.BindVertexArray(_quadVao);
             // Three vertices with no bound buffers draw the fullscreen triangle that the
             // fullscreen shader expects. An empty VAO still has to be bound in a core profile.
-            OpenTK.Graphics.OpenGL4.GL.DrawArrays(OpenTK.Graphics.OpenGL4.PrimitiveType.Triangles, 0, 3);
+            GL.DrawArrays(PrimitiveType.Triangles, 0, 3);
         }
 
         /// <summary>
@@ -493,7 +494,7 @@ public static class ShowHost
                 DisposeSlot(_cur);
                 DisposeSlot(_next);
                 _crossfade.Dispose();
-                if (_quadVao != 0) OpenTK.Graphics.OpenGL4.GL.DeleteVertexArray(_quadVao);
+                if (_quadVao != 0) GL.DeleteVertexArray(_quadVao);
             }
             catch { /* best effort on exit */ }
             _context.Dispose();

@@ -151,7 +151,7 @@ public static class WindowHost
                 }
 
                 // A short sleep keeps this uncapped loop from spinning a core at full speed.
-                System.Threading.Thread.Sleep(1);
+                Thread.Sleep(1);
             }
 
             // The context must be current again before the last effect frees its GL objects.
