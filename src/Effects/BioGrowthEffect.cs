@@ -128,7 +128,7 @@ public sealed class BioGrowthEffect : IEffect
 
         // Past Grow this stays at 1, so hold and dissolve keep the full plant's count.
         float progress = Math.Clamp(e / Grow, 0f, 1f);   // segments placed
-        bool dissolving = e > Grow + Hold;                      // dissolving → next plant
+        bool dissolving = e > Grow + Hold;               // dissolving → next plant
         // Example: 10,000 segments at e = 5.5 gives progress 0.5 and 5,000 segments drawn.
         int drawCount = (int)(_segmentCount * progress);
 
